@@ -165,7 +165,7 @@ namespace Obsalor
             return name != null && name.IndexOf(LayerKeyword, StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
-        private static bool Resolve()
+        internal static bool Resolve()
         {
             if (state != State.Unknown)
                 return state == State.Ready;
