@@ -7,12 +7,12 @@ using System.Reflection;
 using UnityEngine;
 using Object = UnityEngine.Object;
 
-public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION }
+public enum GameScenes { LOADING, MAINMENU, SPACECENTER, EDITOR, FLIGHT }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { MainMenu, EditorAny, Flight }
+    public enum Startup { MainMenu, EditorAny }
     public readonly Startup startup;
     public readonly bool once;
     public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
@@ -72,7 +72,7 @@ public static class HighLogic
     }
 
     static GameScenes SceneOf(KSPAddon.Startup startup) =>
-        startup == KSPAddon.Startup.MainMenu ? GameScenes.MAINMENU : startup == KSPAddon.Startup.EditorAny ? GameScenes.EDITOR : GameScenes.FLIGHT;
+        startup == KSPAddon.Startup.MainMenu ? GameScenes.MAINMENU : GameScenes.EDITOR;
 }
 
 public class ShipConstruct

@@ -123,8 +123,6 @@ namespace UnityEngine
                 value?.children.Add(this);
             }
         }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Transform Find(string childName) => children.Find(c => c.name == childName);
 
         public Quaternion rotation

@@ -39,7 +39,6 @@ namespace UnityEngine
             set { subMeshes = new List<int[]> { (int[])value.Clone() }; }
         }
         public void SetTriangles(int[] indices, int subMesh) => subMeshes[subMesh] = (int[])indices.Clone();
-        public int[] GetTriangles(int subMesh) => (int[])subMeshes[subMesh].Clone();
         public uint GetIndexCount(int subMesh) => (uint)subMeshes[subMesh].Length;
         public uint GetIndexStart(int subMesh) => (uint)subMeshes.Take(subMesh).Sum(s => s.Length);
 
@@ -188,7 +187,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -196,7 +194,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
         public Material[] sharedMaterials { get; set; } = new Material[0];
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
 
         // The world box around the mesh of this object's MeshFilter.
         public Bounds bounds
