@@ -56,10 +56,11 @@ namespace Obsalor
                     var m = parachutes[i];
                     if (m == null) continue;
                     ModuleParachute.deploymentStates s = m.deploymentState;
-                    // Only ACTIVE and SEMIDEPLOYED count as open; every other parachute state
-                    // counts as stowed.
+                    // ACTIVE, SEMIDEPLOYED and DEPLOYED count as open; every other parachute
+                    // state counts as stowed.
                     if (s == ModuleParachute.deploymentStates.ACTIVE ||
-                        s == ModuleParachute.deploymentStates.SEMIDEPLOYED)
+                        s == ModuleParachute.deploymentStates.SEMIDEPLOYED ||
+                        s == ModuleParachute.deploymentStates.DEPLOYED)
                         return false;
                 }
                 return true;

@@ -31,6 +31,9 @@ namespace Obsalor
         /// </summary>
         public string name = "";
 
+        /// <summary>The file the preset was loaded from or saved to; null until then.</summary>
+        internal string file;
+
         /// <summary>
         /// Only the wear and tile settings; presetName and tileShield are not part of a style.
         /// </summary>
@@ -202,6 +205,7 @@ namespace Obsalor
                             ObsalorBootstrap.Log("Preregle en double ignore : " + f);
                             continue;
                         }
+                        style.file = f;
                         loaded.Add(style);
                     }
                     catch (Exception e)
@@ -220,21 +224,23 @@ namespace Obsalor
             // Cleans the caller's object in place, so its name may change.
             style.name = CleanName(style.name);
             if (string.IsNullOrEmpty(style.name)) return false;
+            // Matched ignoring case, so saving "Foo" over "foo" replaces the entry and takes the
+            // new spelling; the existing preset's own file is rewritten, whatever its name.
+            ObsalorBurnStyle existing = Find(style.name);
+            string path = existing != null ? existing.file : FileFor(style.name);
             try
             {
                 System.IO.Directory.CreateDirectory(Directory);
                 ConfigNode root = new ConfigNode();
                 root.AddNode(style.ToNode());
-                if (!root.Save(FileFor(style.name), "Preregle de brulure Obsalor")) return false;
+                if (!root.Save(path, "Preregle de brulure Obsalor")) return false;
             }
             catch (Exception e)
             {
                 ObsalorBootstrap.Log("Enregistrement du preregle '" + style.name + "' impossible : " + e.Message);
                 return false;
             }
-            // Matched ignoring case, so saving "Foo" over "foo" replaces the entry and takes the
-            // new spelling.
-            ObsalorBurnStyle existing = Find(style.name);
+            style.file = path;
             if (existing != null) presets.Remove(existing);
             presets.Add(style);
             SortAndNotify();
@@ -247,7 +253,7 @@ namespace Obsalor
             if (style == null) return false;
             try
             {
-                string path = FileFor(style.name);
+                string path = style.file;
                 if (File.Exists(path)) File.Delete(path);
             }
             catch (Exception e)

@@ -56,7 +56,7 @@ public class PreviewTests
         Assert.False(ObsalorStowage.For(Host.Add("name = ModuleDeployablePart\nuseAnimation = false")).IsStowed);
         Part part = Host.Add("name = ModuleParachute");
         ObsalorStowage stowage = ObsalorStowage.For(part);
-        Assert.Equal("True False False True True", string.Join(" ", Enum.GetValues<ModuleParachute.deploymentStates>().Select(s =>
+        Assert.Equal("True False False False True", string.Join(" ", Enum.GetValues<ModuleParachute.deploymentStates>().Select(s =>
         {
             part.FindModuleImplementing<ModuleParachute>().deploymentState = s;
             return stowage.IsStowed;

@@ -31,6 +31,13 @@ public class UserPresetTests
         ObsalorUserPresets.Load();
         ObsalorUserPresets.Changed -= count;
         Assert.Equal(("b", 5), (Names(), changed));
+
+        // The file a preset came from is deleted, whatever its file name.
+        File.WriteAllText(Path.Combine(ObsalorUserPresets.Directory, "Other.cfg"), Node("name = Mine"));
+        ObsalorUserPresets.Load();
+        Assert.True(ObsalorUserPresets.Delete("Mine"));
+        ObsalorUserPresets.Load();
+        Assert.Equal("b", Names());
     }
 
     [Fact]
