@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace Obsalor
 {
@@ -105,8 +104,8 @@ namespace Obsalor
         // est restee stable Debounce secondes ; null tant qu'elle n'est pas prete ou si elle a echoue.
         public static ObsalorTileChart For(Mesh source, Vector3 windward)
         {
-            // The cast to Object uses Unity's equality, so a destroyed mesh also counts as null.
-            if ((Object)source == (Object)null)
+            // Unity's equality makes a destroyed mesh count as null too.
+            if (source == null)
             {
                 return null;
             }
@@ -123,39 +122,39 @@ namespace Obsalor
                 Sweep();
             }
             var s = Signature.Of(source);
-            if (!cache.TryGetValue(source, out var value))
+            if (!cache.TryGetValue(source, out var entry))
             {
-                value = new Entry { Sig = s, ChangedAt = Time.realtimeSinceStartup };
-                cache[source] = value;
+                entry = new Entry { Sig = s, ChangedAt = Time.realtimeSinceStartup };
+                cache[source] = entry;
             }
-            else if (!s.Equals(value.Sig))
+            else if (!s.Equals(entry.Sig))
             {
-                value.Sig = s;
-                value.ChangedAt = Time.realtimeSinceStartup;
-                value.Failed = false;
-                if (value.Chart != null)
+                entry.Sig = s;
+                entry.ChangedAt = Time.realtimeSinceStartup;
+                entry.Failed = false;
+                if (entry.Chart != null)
                 {
-                    value.Chart.Release();
-                    value.Chart = null;
+                    entry.Chart.Release();
+                    entry.Chart = null;
                 }
             }
-            if (value.Chart != null || value.Failed)
+            if (entry.Chart != null || entry.Failed)
             {
-                return value.Chart;
+                return entry.Chart;
             }
             // The build waits until the signature has held Debounce seconds. lastBuildFrame is
             // static, so at most one mesh is built per frame across the whole cache.
-            if (Time.realtimeSinceStartup - value.ChangedAt < Debounce || Time.frameCount == lastBuildFrame)
+            if (Time.realtimeSinceStartup - entry.ChangedAt < Debounce || Time.frameCount == lastBuildFrame)
             {
                 return null;
             }
             lastBuildFrame = Time.frameCount;
-            try { value.Chart = Build(source, windward); }
-            catch (Exception ex) { ObsalorBootstrap.LogError("carte de tuiles de '" + source.name + "' : " + ex); value.Chart = null; }
+            try { entry.Chart = Build(source, windward); }
+            catch (Exception ex) { ObsalorBootstrap.LogError("carte de tuiles de '" + source.name + "' : " + ex); entry.Chart = null; }
             // A failed or null build stays cached as Failed and returns null on every call until
             // the mesh signature changes.
-            value.Failed = value.Chart == null;
-            return value.Chart;
+            entry.Failed = entry.Chart == null;
+            return entry.Chart;
         }
 
         // Les entrees dont le maillage a ete detruit.
@@ -169,7 +168,7 @@ namespace Obsalor
                 // Destroyed meshes still sit as keys and compare equal to null through Unity's
                 // equality. They are collected first because the dictionary cannot change while it
                 // is enumerated.
-                if ((Object)kv.Key == (Object)null)
+                if (kv.Key == null)
                 {
                     deadScratch.Add(kv.Key);
                 }
@@ -193,7 +192,7 @@ namespace Obsalor
         {
             public void OnSceneChange(GameScenes scene)
             {
-                ObsalorTileChart.ReleaseAll();
+                ReleaseAll();
             }
         }
         private static SceneHook hook;
@@ -212,15 +211,15 @@ namespace Obsalor
 
         private void Release()
         {
-            if ((Object)Mesh != (Object)null)
+            if (Mesh != null)
             {
                 UnityEngine.Object.Destroy(Mesh);
             }
-            if ((Object)Base != (Object)null)
+            if (Base != null)
             {
                 UnityEngine.Object.Destroy(Base);
             }
-            if ((Object)Seam != (Object)null)
+            if (Seam != null)
             {
                 UnityEngine.Object.Destroy(Seam);
             }
@@ -250,7 +249,7 @@ namespace Obsalor
             // With more than two submeshes, only the triangles before the start of the
             // second-to-last submesh count toward uv area. The index start divided by 3 gives that
             // triangle index.
-            int uvTriangles = ((subMeshCount <= 2) ? triangleCount : ((int)(source.GetIndexStart(subMeshCount - 2) / 3u)));
+            int uvTriangles = subMeshCount <= TrailingSubMeshes ? triangleCount : (int)(source.GetIndexStart(subMeshCount - TrailingSubMeshes) / 3u);
             int[] parent = new int[vertexCount];
             for (int i = 0; i < vertexCount; i++)
             {
@@ -323,12 +322,7 @@ namespace Obsalor
                     // below is measured against that.
                     componentUvArea[c] += Mathf.Abs((uv1.x - uv0.x) * (uv2.y - uv0.y) - (uv1.y - uv0.y) * (uv2.x - uv0.x));
                 }
-                Vector3 edge = p1 - p0;
-                float ab = edge.sqrMagnitude;
-                edge = p2 - p1;
-                float bc = edge.sqrMagnitude;
-                edge = p0 - p2;
-                float longest = Mathf.Max(ab, Mathf.Max(bc, edge.sqrMagnitude));
+                float longest = Mathf.Max((p1 - p0).sqrMagnitude, Mathf.Max((p2 - p1).sqrMagnitude, (p0 - p2).sqrMagnitude));
                 if (longest > componentEdge[c])
                 {
                     componentEdge[c] = longest;
@@ -346,12 +340,12 @@ namespace Obsalor
                 // A component is a tile only if it has uv area in the counted submeshes and a
                 // non-zero net normal. The rest get -1 and are attached to nearby tiles when uvs
                 // are assigned.
-                tileOf[c] = ((!(componentUvArea[c] > 1E-07f) || !(componentNormal[c].sqrMagnitude > 1E-12f)) ? (-1) : (tileCount++));
+                tileOf[c] = componentUvArea[c] > 1E-07f && componentNormal[c].sqrMagnitude > 1E-12f ? tileCount++ : -1;
             }
             // Fewer than three tiles gives null, which the caller records as Failed.
             if (tileCount < 3)
             {
-                ObsalorBootstrap.Log("carte de tuiles : '" + source.name + "' n'a pas de tuiles reconnaissables (" + components.ToString() + " composantes)");
+                ObsalorBootstrap.Log("carte de tuiles : '" + source.name + "' n'a pas de tuiles reconnaissables (" + components + " composantes)");
                 return null;
             }
             Vector3[] center = new Vector3[tileCount];
@@ -431,7 +425,7 @@ namespace Obsalor
                         sum += componentNormal[c];
                     }
                 }
-                lead = ((!(sum.sqrMagnitude > 1E-09f)) ? Vector3.up : sum.normalized);
+                lead = sum.sqrMagnitude > 1E-09f ? sum.normalized : Vector3.up;
             }
             for (int k = 0; k < tileCount; k++)
             {
@@ -439,7 +433,7 @@ namespace Obsalor
                 order[k] = k;
                 // Negated so the ascending sort puts the tile most turned toward lead first;
                 // Array.Sort(keys, items) reorders order alongside.
-                facing[k] = 0f - Vector3.Dot(normal[k], lead);
+                facing[k] = -Vector3.Dot(normal[k], lead);
             }
             Array.Sort(facing, order);
             Heap heap = new Heap();
@@ -538,7 +532,7 @@ namespace Obsalor
             linkStart[tileCount] = linkTo.Count;
             // Misfit before and after only feeds the log line.
             float misfitBefore = Misfit(pos, linkStart, linkTo, linkOffset, pitch, out var worstBefore);
-            Relax(pos, linkStart, linkTo, linkOffset, 60);
+            Relax(pos, linkStart, linkTo, linkOffset, RelaxPasses);
             float misfitAfter = Misfit(pos, linkStart, linkTo, linkOffset, pitch, out var worstAfter);
             List<Vector2> sheetMin = new List<Vector2>(sheets);
             List<Vector2> sheetMax = new List<Vector2>(sheets);
@@ -565,7 +559,7 @@ namespace Obsalor
                 Vector2 extent = sheetMax[s] - sheetMin[s] + new Vector2(2f * border, 2f * border);
                 sheetOrder[s] = s;
                 // The key is negated so sheets are shelved tallest first.
-                sheetKey[s] = 0f - extent.y;
+                sheetKey[s] = -extent.y;
                 sheetArea += extent.x * extent.y;
                 widest = Mathf.Max(widest, extent.x);
             }
@@ -650,12 +644,11 @@ namespace Obsalor
                                     // of the summed radii.
                                     fit = Mathf.Min(along / linkOffset[link].sqrMagnitude, gap.magnitude / (LinkedRoom * room));
                                 }
-                                float shrink = fit;
-                                if (shrink < 1f)
+                                if (fit < 1f)
                                 {
                                     // Shrink is floored at 0.5, and scale only ever decreases, so
                                     // each tile keeps the strictest demand from any pair.
-                                    shrink = Mathf.Max(shrink, 0.5f);
+                                    float shrink = Mathf.Max(fit, MinScale);
                                     scale[k] = Mathf.Min(scale[k], shrink);
                                     scale[j] = Mathf.Min(scale[j], shrink);
                                 }
@@ -689,11 +682,11 @@ namespace Obsalor
             // This gives 51 texels per pitch, capped so the larger side fits 4080 px. With the 16
             // px margin that rounds to at most 4096: ceil(4080) + 16 + 3 = 4099, and & -4 gives
             // 4096.
-            float texelsPerUnit = Mathf.Min(TexelsPerTile / pitch, 4080f / Mathf.Max(width, height));
+            float texelsPerUnit = Mathf.Min(TexelsPerTile / pitch, (MaxSize - 2 * Margin) / Mathf.Max(width, height));
             // Adding 16 px of margin plus 3, then & -4, rounds up to a multiple of 4. For example,
             // 1000.2 units of texels becomes 1001 + 19 = 1020, which stays 1020.
-            int texWidth = (Mathf.CeilToInt(width * texelsPerUnit) + 16 + 3) & -4;
-            int texHeight = (Mathf.CeilToInt(height * texelsPerUnit) + 16 + 3) & -4;
+            int texWidth = (Mathf.CeilToInt(width * texelsPerUnit) + 2 * Margin + 3) & -4;
+            int texHeight = (Mathf.CeilToInt(height * texelsPerUnit) + 2 * Margin + 3) & -4;
             // Vertices with no tile, or with no tile found within 3 rings, keep uv (0, 0).
             Vector2[] chartUv = new Vector2[vertexCount];
             Vector2[] pixel = new Vector2[vertexCount];
@@ -714,8 +707,8 @@ namespace Obsalor
                     Vector3 local = vertices[i] - center[k];
                     Vector2 at = sheetShift[sheetOf[k]] + pos[k] + scale[k] * new Vector2(Vector3.Dot(local, axisU[k]), Vector3.Dot(local, axisV[k]));
                     // This is the 8 px margin on each side.
-                    pixel[i] = new Vector2(at.x * texelsPerUnit + 8f, at.y * texelsPerUnit + 8f);
-                    chartUv[i] = new Vector2(pixel[i].x / (float)texWidth, pixel[i].y / (float)texHeight);
+                    pixel[i] = new Vector2(at.x * texelsPerUnit + Margin, at.y * texelsPerUnit + Margin);
+                    chartUv[i] = new Vector2(pixel[i].x / texWidth, pixel[i].y / texHeight);
                 }
             }
             // Only edges of tile triangles are keyed. The key is min * n + max, decoded with / and
@@ -738,7 +731,7 @@ namespace Obsalor
             byte[] basePixels = new byte[texWidth * texHeight];
             for (int i = 0; i < basePixels.Length; i++)
             {
-                basePixels[i] = 69;
+                basePixels[i] = BaseDark;
             }
             int seamWidth = texWidth / 2;
             int seamHeight = texHeight / 2;
@@ -758,7 +751,7 @@ namespace Obsalor
                 {
                     Vector2 edgeA = pixel[(int)(edges[e] / vertexCount)];
                     Vector2 edgeB = pixel[(int)(edges[e] % vertexCount)];
-                    DrawLine(basePixels, texWidth, texHeight, edgeA, edgeB, 0.75f, 69, byte.MaxValue);
+                    DrawLine(basePixels, texWidth, texHeight, edgeA, edgeB, 0.75f, BaseDark, BaseLight);
                     // The seam layer is half resolution, so endpoints are halved.
                     DrawLine(seamPixels, seamWidth, seamHeight, edgeA * 0.5f, edgeB * 0.5f, 0.5f);
                     borderEdges++;
@@ -767,13 +760,13 @@ namespace Obsalor
             double ink = 0.0;
             foreach (float v in seamPixels)
             {
-                ink += (double)v;
+                ink += v;
             }
             // Tile area in seam pixels, a quarter of the full-resolution count. Gain aims the
             // total ink at 4.5 % of that area; Clamp01 means it only ever darkens, and with no ink
             // it stays 1.
             float expected = totalArea * texelsPerUnit * texelsPerUnit * 0.25f;
-            float gain = ((ink > 0.0) ? Mathf.Clamp01(0.045f * expected / (float)ink) : 1f);
+            float gain = ink > 0.0 ? Mathf.Clamp01(SeamDensity * expected / (float)ink) : 1f;
             byte[] seam = Soften(seamPixels, seamWidth, seamHeight, gain);
             ObsalorTileChart chart = new ObsalorTileChart
             {
@@ -790,7 +783,7 @@ namespace Obsalor
             chart.Seam = Upload(seam, seamWidth, seamHeight, "obsalorTileSeam:" + source.name);
             float tileTexels = pitch * texelsPerUnit;
             // tileTexels below 24 adds the warning at the end of the line.
-            ObsalorBootstrap.Log("Carte de tuiles pour '" + source.name + "' : " + tileCount.ToString() + " tuiles de " + (100f * pitch).ToString("F0") + " cm, " + sheets.ToString() + " feuillet(s), voisines decalees de plus de 5 % du pas : " + (100f * misfitBefore).ToString("F1") + " % puis " + (100f * misfitAfter).ToString("F1") + " % apres repartition (au pire " + (100f * worstBefore).ToString("F0") + " % puis " + (100f * worstAfter).ToString("F0") + " %), " + shrunk.ToString() + " tuiles retrecies de plus de 5 % (jusqu'a " + (100f * (1f - smallest)).ToString("F0") + " %), " + borderEdges.ToString() + " aretes, " + texWidth.ToString() + "x" + texHeight.ToString() + " (" + tileTexels.ToString("F0") + " texels par tuile), " + (1000f * (Time.realtimeSinceStartup - started)).ToString("F0") + " ms" + ((tileTexels < 24f) ? " - bouclier trop grand pour la carte, joints peu lisibles" : ""));
+            ObsalorBootstrap.Log("Carte de tuiles pour '" + source.name + "' : " + tileCount + " tuiles de " + (100f * pitch).ToString("F0") + " cm, " + sheets + " feuillet(s), voisines decalees de plus de 5 % du pas : " + (100f * misfitBefore).ToString("F1") + " % puis " + (100f * misfitAfter).ToString("F1") + " % apres repartition (au pire " + (100f * worstBefore).ToString("F0") + " % puis " + (100f * worstAfter).ToString("F0") + " %), " + shrunk + " tuiles retrecies de plus de 5 % (jusqu'a " + (100f * (1f - smallest)).ToString("F0") + " %), " + borderEdges + " aretes, " + texWidth + "x" + texHeight + " (" + tileTexels.ToString("F0") + " texels par tuile), " + (1000f * (Time.realtimeSinceStartup - started)).ToString("F0") + " ms" + (tileTexels < MinTexelsPerTile ? " - bouclier trop grand pour la carte, joints peu lisibles" : ""));
             return chart;
         }
 
@@ -809,7 +802,7 @@ namespace Obsalor
         // Cle d'arete independante du sens de parcours.
         private static long EdgeKey(int a, int b, int n)
         {
-            return (a < b) ? ((long)a * (long)n + b) : ((long)b * (long)n + a);
+            return (a < b) ? ((long)a * n + b) : ((long)b * n + a);
         }
 
         // Repere droit pour une normale.
@@ -817,7 +810,7 @@ namespace Obsalor
         {
             // The helper axis is chosen not parallel to n. With n unit length, e1 and e2 form a
             // unit right-handed frame.
-            Vector3 helper = ((!(Mathf.Abs(n.x) < 0.9f)) ? Vector3.up : Vector3.right);
+            Vector3 helper = Mathf.Abs(n.x) < 0.9f ? Vector3.right : Vector3.up;
             e1 = Vector3.Cross(n, helper).normalized;
             e2 = Vector3.Cross(n, e1);
         }
@@ -843,10 +836,10 @@ namespace Obsalor
         private static Vector2 Offset(int from, int k, Vector3[] center, Vector3[] normal, Vector3 e1, Vector3 e2, out Vector3 f1, out Vector3 f2)
         {
             Transport(e1, normal[from], normal[k], out f1, out f2);
-            Vector3 lhs = center[k] - center[from];
+            Vector3 between = center[k] - center[from];
             // The average of the offsets seen in both frames, so a pair's offset is about opposite
             // in each direction.
-            return new Vector2(0.5f * (Vector3.Dot(lhs, e1) + Vector3.Dot(lhs, f1)), 0.5f * (Vector3.Dot(lhs, e2) + Vector3.Dot(lhs, f2)));
+            return new Vector2(0.5f * (Vector3.Dot(between, e1) + Vector3.Dot(between, f1)), 0.5f * (Vector3.Dot(between, e2) + Vector3.Dot(between, f2)));
         }
 
         // Relachement : chaque tuile prend la moyenne de ce que ses voisines liees lui demandent,
@@ -895,7 +888,7 @@ namespace Obsalor
                 }
             }
             // Error is measured in pitches; with no links the share is 0.
-            return ((linkTo.Count <= 0) ? 0f : ((float)bad / (float)linkTo.Count));
+            return linkTo.Count > 0 ? (float)bad / linkTo.Count : 0f;
         }
 
         private static long Cell2(Vector2 p, float size)
@@ -961,17 +954,17 @@ namespace Obsalor
             int across = (steep ? w : h);
             for (int i = first; i <= last; i++)
             {
-                float along = Mathf.Clamp((float)i + 0.5f, major0, major1);
+                float along = Mathf.Clamp(i + 0.5f, major0, major1);
                 float middle = minor0 + (along - major0) * slope;
                 // Cover is the part of this column that lies between the segment ends.
-                float cover = Mathf.Clamp01(Mathf.Min((float)i + 1f, major1) - Mathf.Max(i, major0));
+                float cover = Mathf.Clamp01(Mathf.Min(i + 1f, major1) - Mathf.Max(i, major0));
                 int lo = Mathf.FloorToInt(middle - half - 0.5f);
                 int hi = Mathf.FloorToInt(middle + half + 0.5f);
                 for (int j = lo; j <= hi; j++)
                 {
                     if (j >= 0 && j < across)
                     {
-                        float weight = Mathf.Clamp01(half + 0.5f - Mathf.Abs((float)j + 0.5f - middle)) * cover;
+                        float weight = Mathf.Clamp01(half + 0.5f - Mathf.Abs(j + 0.5f - middle)) * cover;
                         if (!(weight <= 0f))
                         {
                             int index = (steep ? (i * w + j) : (j * w + i));
@@ -1018,16 +1011,16 @@ namespace Obsalor
             int across = (steep ? w : h);
             for (int i = first; i <= last; i++)
             {
-                float along = Mathf.Clamp((float)i + 0.5f, major0, major1);
+                float along = Mathf.Clamp(i + 0.5f, major0, major1);
                 float middle = minor0 + (along - major0) * slope;
-                float cover = Mathf.Clamp01(Mathf.Min((float)i + 1f, major1) - Mathf.Max(i, major0));
+                float cover = Mathf.Clamp01(Mathf.Min(i + 1f, major1) - Mathf.Max(i, major0));
                 int lo = Mathf.FloorToInt(middle - half - 0.5f);
                 int hi = Mathf.FloorToInt(middle + half + 0.5f);
                 for (int j = lo; j <= hi; j++)
                 {
                     if (j >= 0 && j < across)
                     {
-                        float weight = Mathf.Clamp01(half + 0.5f - Mathf.Abs((float)j + 0.5f - middle)) * cover;
+                        float weight = Mathf.Clamp01(half + 0.5f - Mathf.Abs(j + 0.5f - middle)) * cover;
                         int index = (steep ? (i * w + j) : (j * w + i));
                         // Max blend, as in the byte version; values stay in 0..1.
                         if (weight > pixels[index])
@@ -1073,11 +1066,11 @@ namespace Obsalor
 
         private static Texture2D Upload(byte[] pixels, int w, int h, string name)
         {
-            Texture2D texture2D;
-            if (UnityEngine.SystemInfo.SupportsTextureFormat(TextureFormat.R8))
+            Texture2D texture;
+            if (SystemInfo.SupportsTextureFormat(TextureFormat.R8))
             {
-                texture2D = new Texture2D(w, h, TextureFormat.R8, mipChain: true, linear: true);
-                texture2D.LoadRawTextureData(Pad(pixels, w, h, 1));
+                texture = new Texture2D(w, h, TextureFormat.R8, mipChain: true, linear: true);
+                texture.LoadRawTextureData(Pad(pixels, w, h, 1));
             }
             else
             {
@@ -1087,15 +1080,15 @@ namespace Obsalor
                 {
                     rgb[3 * i] = pixels[i];
                 }
-                texture2D = new Texture2D(w, h, TextureFormat.RGB24, mipChain: true, linear: true);
-                texture2D.LoadRawTextureData(Pad(rgb, w, h, 3));
+                texture = new Texture2D(w, h, TextureFormat.RGB24, mipChain: true, linear: true);
+                texture.LoadRawTextureData(Pad(rgb, w, h, 3));
             }
-            texture2D.name = name;
-            texture2D.wrapMode = TextureWrapMode.Clamp;
-            texture2D.filterMode = FilterMode.Trilinear;
+            texture.name = name;
+            texture.wrapMode = TextureWrapMode.Clamp;
+            texture.filterMode = FilterMode.Trilinear;
             // The CPU copy is dropped after upload.
-            texture2D.Apply(updateMipmaps: true, makeNoLongerReadable: true);
-            return texture2D;
+            texture.Apply(updateMipmaps: true, makeNoLongerReadable: true);
+            return texture;
         }
 
         private static byte[] Pad(byte[] level0, int w, int h, int channels)
@@ -1105,7 +1098,7 @@ namespace Obsalor
             int mh = h;
             while (true)
             {
-                total += (long)mw * (long)mh * channels;
+                total += (long)mw * mh * channels;
                 if (mw == 1 && mh == 1)
                 {
                     break;
