@@ -16,7 +16,7 @@ namespace Obsalor
         static ObsalorPreviewWindow instance;
 
         const string LockId = "ObsalorPreviewWindow";
-        const float PadSize = 168;
+        const int PadSize = 168;
         const float Snap = 5;
 
         public static void Show(bool on)
@@ -176,10 +176,10 @@ namespace Obsalor
         {
             if (padTexture != null && dotTexture != null) return;
             // The centre is at 84 px, half of 168, and the rim at 78 px, which is the pad radius.
-            const float size = 84, rim = size - 6;
-            var p = new Color32[168 * 168];
-            for (int y = 0; y < 168; y++)
-            for (int x = 0; x < 168; x++)
+            const float size = PadSize / 2, rim = size - 6;
+            var p = new Color32[PadSize * PadSize];
+            for (int y = 0; y < PadSize; y++)
+            for (int x = 0; x < PadSize; x++)
             {
                 // The +0.5 samples each pixel at its centre.
                 float ex = x + 0.5f - size, ey = y + 0.5f - size;
@@ -194,9 +194,9 @@ namespace Obsalor
                 byte c = (byte)(40 + 180 * g);
                 // Texture2D rows start at the bottom, but the pattern is symmetric in y, so the
                 // flip does not show.
-                p[y * 168 + x] = new Color32(c, c, c, (byte)(255 * Mathf.Max(disc * 0.85f, ring)));
+                p[y * PadSize + x] = new Color32(c, c, c, (byte)(255 * Mathf.Max(disc * 0.85f, ring)));
             }
-            padTexture = NewTexture(168, p);
+            padTexture = NewTexture(PadSize, p);
 
             var d = new Color32[14 * 14];
             for (int y = 0; y < 14; y++)
