@@ -162,7 +162,7 @@ namespace Obsalor
             // At each texel, measure the clear travel along 32 evenly spaced rays and step
             // along the summed contrast between facing pairs of rays.
             float px2 = bx + 0.5f, py2 = by + 0.5f;
-            float[] up = new float[32];
+            float[] rays = new float[32];
             float[] sorted = new float[32];
             const int Iterations = 12;
             for (int iter = 0; iter < Iterations; iter++)
@@ -187,7 +187,7 @@ namespace Obsalor
                             break;
                         }
                     }
-                    up[i] = dist;
+                    rays[i] = dist;
                     sorted[i] = dist;
                 }
                 Array.Sort(sorted);
@@ -201,8 +201,8 @@ namespace Obsalor
                 int contrast = 0;
                 for (int i = 0; i < 16; i++)
                 {
-                    float a = up[i];
-                    float b = up[i + 16];
+                    float a = rays[i];
+                    float b = rays[i + 16];
                     // Rays far longer than the local scale point into open space. They are left
                     // out so one open side cannot dominate the direction.
                     if (a > brokenLimit || b > brokenLimit)
@@ -231,7 +231,7 @@ namespace Obsalor
                     int bi = 0;
                     for (int i = 1; i < 32; i++)
                     {
-                        if (up[i] < up[bi])
+                        if (rays[i] < rays[bi])
                         {
                             bi = i;
                         }
@@ -252,10 +252,10 @@ namespace Obsalor
                     float meanClear = 0f;
                     for (int i = 0; i < 32; i++)
                     {
-                        if (up[i] <= unbrokenLimit)
+                        if (rays[i] <= unbrokenLimit)
                         {
                             clear++;
-                            meanClear += up[i];
+                            meanClear += rays[i];
                         }
                     }
                     // Accepted only if E lies in [3, 34.56) texels, at least 21 of 32 rays stay
@@ -377,7 +377,7 @@ namespace Obsalor
                     // total grows before the draw, so the first tiled triangle always wins
                     // (NextDouble is below 1). That is why Found is true whenever any tiled
                     // triangle was fed in.
-                    total = total + area;
+                    total += area;
                     // Reservoir draw: each tiled triangle replaces the pick with probability
                     // area/total, so the final pick is area-weighted. With areas 1 then 3, the
                     // second wins with 3/4 and the first survives with 1/4.

@@ -268,9 +268,8 @@ namespace Obsalor
         {
             BaseField field = decal.Fields["specColor"];
             object value = field != null ? field.GetValue(decal) : null;
-            if (value is Vector3)
+            if (value is Vector3 v)
             {
-                Vector3 v = (Vector3)value;
                 return new Color(v.x, v.y, v.z);
             }
             return new Color(0.25f, 0.25f, 0.25f);
